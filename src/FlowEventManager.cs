@@ -3,7 +3,7 @@ using SDM.Flow.Abstractions;
 
 namespace Plugin.FlowNodes.Data.Nodes;
 
-public static class FlowEventManager
+public class FlowEventManager : IFlowEventService
 {
     /// <summary>
     /// Handles are only reset here, never removed, so there is one entry per distinct event name.
@@ -11,7 +11,7 @@ public static class FlowEventManager
     private static readonly ConcurrentDictionary<string, ManualResetEventSlim> _events = new();
     private static readonly ConcurrentDictionary<string, object?> _eventData = new();
 
-    public static void Trigger(string eventName, object? data = null)
+    public void Trigger(string eventName, object? data = null)
     {
         // The payload is stored before the handle is set, so a waiter woken by Set() finds it when
         // it reads _eventData.
@@ -24,7 +24,7 @@ public static class FlowEventManager
     /// Waits on a worker thread so the calling flow is not blocked during the wait.
     /// Always gets the current handle from _events — safe to call concurrently with Reset()/Trigger().
     /// </summary>
-    public static async Task<(bool Received, object? Data)> WaitAsync(string eventName, int timeoutMs, CancellationToken ct)
+    public async Task<(bool Received, object? Data)> WaitAsync(string eventName, int timeoutMs, CancellationToken ct)
     {
         var evt = _events.GetOrAdd(eventName, _ => new ManualResetEventSlim(false));
         try
@@ -44,7 +44,7 @@ public static class FlowEventManager
         }
     }
 
-    public static void Reset(string eventName)
+    public void Reset(string eventName)
     {
         // Reset the existing handle in-place (thread-safe; does not replace the dictionary entry).
         // This ensures concurrent Wait() calls in other async flows always see a valid ManualResetEventSlim.
@@ -54,7 +54,7 @@ public static class FlowEventManager
         FlowRuntimeState.Publisher?.PublishEventState(eventName, false);
     }
 
-    public static void ClearAll()
+    public void ClearAll()
     {
         // No state change is published, unlike Reset().
         foreach (var evt in _events.Values)

@@ -1,10 +1,10 @@
 using System.Threading.Tasks;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Models;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK.Registration;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Models;
 
 namespace Plugin.FlowNodes.Data.Nodes;
 
@@ -59,10 +59,10 @@ public class GetVarNode : FlowNodeBase
         if (Target != null && !Target.IsEmpty)
         {
             var setResult = context.SetVariable(Target, sourceValue);
-            // A write the store reports as Unchanged counts as success even though Applied is
+            // A write the store reports as NoAction counts as success even though Applied is
             // false; any other unapplied verdict fails the node, and the source value read above
             // is then not passed on.
-            if (!setResult.Applied && setResult.Verdict != BRAVANIA.Variable.Models.WriteVerdict.Unchanged)
+            if (!setResult.Applied && setResult.Verdict != SDM.Variable.Models.WriteVerdict.NoAction)
             {
                 return Task.FromResult(Failure($"写入变量被拒绝({setResult.Verdict}): {Target.Path}"));
             }

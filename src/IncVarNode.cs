@@ -1,12 +1,12 @@
 using System;
 using System.Threading.Tasks;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.Variable.Models;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK.Registration;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Models;
+using SDM.Variable.Models;
 
 namespace Plugin.FlowNodes.Data.Nodes;
 
@@ -79,7 +79,7 @@ public class IncVarNode : FlowNodeBase
         double result = Operation == OperationDecrement ? current - step : current + step;
 
         var writeResult = handle.Set(result);
-        if (!writeResult.Applied && writeResult.Verdict != WriteVerdict.Unchanged)
+        if (!writeResult.Applied && writeResult.Verdict != WriteVerdict.NoAction)
         {
             return Task.FromResult(Failure($"写入变量被拒绝({writeResult.Verdict}): {Target.Path}"));
         }

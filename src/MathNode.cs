@@ -1,11 +1,11 @@
 using System.Threading.Tasks;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.Variable.Models;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK.Registration;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Models;
+using SDM.Variable.Models;
 
 namespace Plugin.FlowNodes.Data.Nodes;
 
@@ -114,12 +114,12 @@ public class MathNode : FlowNodeBase
                 return Task.FromResult(Failure($"变量不存在: {ResultVariable.Path}"));
             }
             var writeResult = handle.Set(result);
-            if (!writeResult.Applied && writeResult.Verdict != WriteVerdict.Unchanged)
+            if (!writeResult.Applied && writeResult.Verdict != WriteVerdict.NoAction)
             {
                 return Task.FromResult(Failure($"写入变量被拒绝({writeResult.Verdict}): {ResultVariable.Path}"));
             }
             // When a result variable is set, the output is the value read back from it, which may
-            // be converted or left Unchanged, not the raw double.
+            // be converted or refused with NoAction, not the raw double.
             output = handle.Value!;
         }
 

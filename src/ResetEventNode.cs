@@ -1,9 +1,9 @@
 using System.Threading.Tasks;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Models;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK.Registration;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Models;
 
 namespace Plugin.FlowNodes.Data.Nodes;
 
@@ -60,11 +60,11 @@ public class ResetEventNode : FlowNodeBase
         // The dropdown's empty option resolves to an empty name, which this node treats as
         // resetting every event.
         var eventName = FlowEventNames.Resolve(EventName, CustomEventName);
-        // An empty name, including an empty custom name when Custom is chosen, triggers ResetAll
+        // An empty name, including an empty custom name when Custom is chosen, triggers ClearAll
         // rather than failing, unlike the send node.
         if (string.IsNullOrEmpty(eventName))
         {
-            _events.ResetAll();
+            _events.ClearAll();
             Logger?.Debug("重置所有事件");
         }
         else

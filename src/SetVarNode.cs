@@ -1,10 +1,10 @@
 using System.Threading.Tasks;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Models;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK.Registration;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Models;
 
 namespace Plugin.FlowNodes.Data.Nodes;
 
@@ -62,9 +62,9 @@ public class SetVarNode : FlowNodeBase
 
         // 将值写入变量（写入可能被拒绝）
         var writeResult = handle.Set(value);
-        // An Unchanged verdict is accepted as success; the node then still outputs the resolved
+        // A NoAction verdict is accepted as success; the node then still outputs the resolved
         // value.
-        if (!writeResult.Applied && writeResult.Verdict != BRAVANIA.Variable.Models.WriteVerdict.Unchanged)
+        if (!writeResult.Applied && writeResult.Verdict != SDM.Variable.Models.WriteVerdict.NoAction)
         {
             return Task.FromResult(Failure($"写入变量被拒绝({writeResult.Verdict}): {Target.Path}"));
         }

@@ -28,6 +28,7 @@ public class DataNodesModule : IModule
         s.AddTransient<WaitEventNode>();
         s.AddTransient<WaitVarNode>();
         s.AddTransient<YesNoNode>();
+        s.AddSingleton<IFlowEventService, FlowEventManager>();
 
         ((IContainerExtension)containerRegistry).Populate(s);
     }
