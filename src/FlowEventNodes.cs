@@ -94,9 +94,9 @@ public class WaitEventNode : FlowNodeBase
                 if (!ResultVariable.IsEmpty)
                 {
                     var write = context.SetVariable(ResultVariable, data);
-                    // A Locked verdict is tolerated: the node still takes the Triggered branch
-                    // when the variable is locked, and only other refusals fail the node.
-                    if (!write.Applied && write.Verdict != WriteVerdict.Locked)
+                    // A NoAction verdict (the variable already holds the payload) is tolerated;
+                    // any other refusal, a locked variable included, fails the node.
+                    if (!write.Applied && write.Verdict != WriteVerdict.NoAction)
                     {
                         return Failure($"事件负载未写入({write.Verdict}): {ResultVariable.Path}");
                     }
@@ -290,8 +290,8 @@ public class YesNoNode : FlowNodeBase
         if (!ResultVariable.IsEmpty)
         {
             var write = context.SetVariable(ResultVariable, result);
-            // As in WaitEventNode, a locked variable does not block the branch.
-            if (!write.Applied && write.Verdict != WriteVerdict.Locked)
+            // As in WaitEventNode, a variable that already holds the result does not block the branch.
+            if (!write.Applied && write.Verdict != WriteVerdict.NoAction)
             {
                 return Task.FromResult(Failure($"写入变量被拒绝({write.Verdict}): {ResultVariable.Path}"));
             }
