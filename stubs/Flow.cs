@@ -44,15 +44,9 @@ public abstract class FlowNodeBase
     protected (int Value, string? Error) ResolveIntParameter(IFlowContext context, ParamValue? value, int fallback, string label)
     {
         if (value is null || value.IsEmpty) return (fallback, null);
-        var raw = value.Resolve(context);
-        try
-        {
-            return ((int)VariableValueConverter.ConvertValue(VarType.Int, raw)!, null);
-        }
-        catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
-        {
-            return (fallback, $"{label}参数无效: {raw}");
-        }
+        return value.Resolve(context, VarType.Int) is int converted
+            ? (converted, null)
+            : (fallback, $"{label}参数无效: {value.Resolve(context)}");
     }
 }
 
@@ -88,16 +82,8 @@ public class FlowContext : IFlowContext
         {
             if (locked) return new WriteResult(false, WriteVerdict.Locked);
             // Only a String variable takes null (as ""); a value that does not convert is refused.
-            if (value is null && Type != VarType.String) return new WriteResult(false, WriteVerdict.TypeMismatch);
-            object? converted;
-            try
-            {
-                converted = VariableValueConverter.ConvertValue(Type, value);
-            }
-            catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
-            {
+            if ((value is null && Type != VarType.String) || !VariableValueConverter.TryConvertValue(Type, value, out var converted))
                 return new WriteResult(false, WriteVerdict.TypeMismatch);
-            }
             if (Equals(converted, Value)) return new WriteResult(false, WriteVerdict.NoAction);
             Value = converted;
             return new WriteResult(true, WriteVerdict.Applied);

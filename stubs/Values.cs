@@ -30,14 +30,7 @@ public class LiteralValue(object? value) : ParamValue
     public override object? Resolve(IFlowContext context, VarType? type = null)
     {
         if (type is null) return Value;
-        try
-        {
-            return VariableValueConverter.ConvertValue(type.Value, Value);
-        }
-        catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
-        {
-            return null;
-        }
+        return VariableValueConverter.TryConvertValue(type.Value, Value, out var converted) ? converted : null;
     }
 }
 
@@ -78,6 +71,21 @@ public static class VariableValueConverter
             ? Convert.ToString(value, CultureInfo.InvariantCulture)
             : JsonSerializer.Serialize(value, Json)
     };
+
+    /// <summary>As ConvertValue, but false instead of throwing when the value does not convert.</summary>
+    public static bool TryConvertValue(VarType type, object? value, out object? converted)
+    {
+        try
+        {
+            converted = ConvertValue(type, value);
+            return true;
+        }
+        catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
+        {
+            converted = null;
+            return false;
+        }
+    }
 }
 
 public readonly record struct ComparisonResult(bool IsMatched);

@@ -14,7 +14,7 @@ public class EventNodeTests : IFlowEventStatePublisher
 
     public EventNodeTests() => FlowRuntimeState.Publisher = this;
 
-    public void PublishEventState(string eventName, bool isSet, object? data = null) => _published.Add((eventName, isSet, data));
+    void IFlowEventStatePublisher.PublishEventState(string eventName, bool isSet, object? data) => _published.Add((eventName, isSet, data));
 
     private IFlowEventService Events => (IFlowEventService)_host.Container.Resolve(typeof(IFlowEventService));
 
