@@ -53,7 +53,11 @@ public class ExpressionNode : FlowNodeBase
             // 将结果写入变量
             if (!ResultVariable.IsEmpty)
             {
-                context.SetVariable(ResultVariable, result);
+                var writeResult = context.SetVariable(ResultVariable, result);
+                if (!writeResult.Applied && writeResult.Verdict != SDM.Variable.Models.WriteVerdict.NoAction)
+                {
+                    return Task.FromResult(Failure($"写入变量被拒绝({writeResult.Verdict}): {ResultVariable.Path}"));
+                }
             }
             
             return Task.FromResult(Success(result));

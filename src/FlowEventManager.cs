@@ -10,13 +10,18 @@ public class FlowEventManager : IFlowEventService
     /// </summary>
     private static readonly ConcurrentDictionary<string, ManualResetEventSlim> _events = new();
     private static readonly ConcurrentDictionary<string, object?> _eventData = new();
+    // Trigger and the resets take this lock, so a handle is never left set with its payload removed.
+    private static readonly object _gate = new();
 
     public void Trigger(string eventName, object? data = null)
     {
         // The payload is stored before the handle is set, so a waiter woken by Set() finds it when
         // it reads _eventData.
-        _eventData[eventName] = data;
-        _events.GetOrAdd(eventName, _ => new ManualResetEventSlim(false)).Set();
+        lock (_gate)
+        {
+            _eventData[eventName] = data;
+            _events.GetOrAdd(eventName, _ => new ManualResetEventSlim(false)).Set();
+        }
         FlowRuntimeState.Publisher?.PublishEventState(eventName, true, data);
     }
 
@@ -48,24 +53,33 @@ public class FlowEventManager : IFlowEventService
     {
         // Reset the existing handle in-place (thread-safe; does not replace the dictionary entry).
         // This ensures concurrent Wait() calls in other async flows always see a valid ManualResetEventSlim.
-        if (_events.TryGetValue(eventName, out var evt))
-            evt.Reset();
-        _eventData.TryRemove(eventName, out _);
+        lock (_gate)
+        {
+            if (_events.TryGetValue(eventName, out var evt))
+                evt.Reset();
+            _eventData.TryRemove(eventName, out _);
+        }
         FlowRuntimeState.Publisher?.PublishEventState(eventName, false);
     }
 
     public void ClearAll()
     {
         // No state change is published, unlike Reset().
-        foreach (var evt in _events.Values)
-            evt.Reset();
-        _eventData.Clear();
+        lock (_gate)
+        {
+            foreach (var evt in _events.Values)
+                evt.Reset();
+            _eventData.Clear();
+        }
     }
 
     internal static void ResetHandlesOnly()
     {
-        foreach (var evt in _events.Values)
-            evt.Reset();
-        _eventData.Clear();
+        lock (_gate)
+        {
+            foreach (var evt in _events.Values)
+                evt.Reset();
+            _eventData.Clear();
+        }
     }
 }

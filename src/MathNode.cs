@@ -93,8 +93,13 @@ public class MathNode : FlowNodeBase
             // result variable.
             case "Sqrt": result = System.Math.Sqrt(leftVal); break;
             // The right operand is truncated to an int digit count, e.g. Round(3.14159, 2.9)
-            // rounds to 2 digits giving 3.14. Math.Round throws for digit counts outside 0 to 15.
-            case "Round": result = System.Math.Round(leftVal, (int)rightVal); break;
+            // rounds to 2 digits giving 3.14. A digit count outside 0 to 15, or NaN, fails the node.
+            case "Round":
+                if (double.IsNaN(rightVal) || (int)rightVal is < 0 or > 15)
+                {
+                    return Task.FromResult(Failure($"小数位数超出范围(0-15): {rightVal}"));
+                }
+                result = System.Math.Round(leftVal, (int)rightVal); break;
             case "Floor": result = System.Math.Floor(leftVal); break;
             case "Ceiling": result = System.Math.Ceiling(leftVal); break;
             // An unknown operator produces 0 rather than failing.

@@ -101,6 +101,19 @@ public class DataNodeTests
         Assert.Equal(7d, _host.Context.Variables["R"]);
     }
 
+    [Fact]
+    public async Task ExpressionFailsWhenTheResultWriteIsRefused()
+    {
+        _host.Context.Declare("R", VarType.Int, 0, locked: true);
+        var node = _host.Node<ExpressionNode>();
+        node.Expression = new ExpressionValue { Text = "1 + 1" };
+        node.ResultVariable = new ResourceValue("R");
+
+        var result = await node.ExecuteAsync(_host.Context);
+
+        Assert.Equal("Fail", result.NextPortName);
+    }
+
     [Theory]
     [InlineData("")]
     [InlineData("1 +")]
