@@ -305,8 +305,8 @@ public class YesNoNode : FlowNodeBase
     {
         // A missing or empty condition counts as false and goes to No.
         if (value is null || value.IsEmpty) return false;
-        var r = value.Resolve(context, VarType.Bool);
+        var resolved = value.Resolve(context, VarType.Bool);
         // A null resolution is treated as false before conversion to bool.
-        return (bool)VariableValueConverter.ConvertValue(VarType.Bool, r ?? false)!;
+        return (bool)VariableValueConverter.ConvertValue(VarType.Bool, resolved ?? false)!;
     }
 }

@@ -13,24 +13,24 @@ public class DataNodesModule : IModule
     {
         // The node types are collected in a plain service collection and then populated into the
         // Prism container, so each resolve yields a new node instance.
-        ServiceCollection s = [];
-        s.AddTransient<CalcVarNode>();
-        s.AddTransient<CompareNode>();
-        s.AddTransient<CsvExcelNode>();
-        s.AddTransient<ExpressionNode>();
-        s.AddTransient<GetVarNode>();
-        s.AddTransient<IncVarNode>();
-        s.AddTransient<LogNode>();
-        s.AddTransient<MathNode>();
-        s.AddTransient<ResetEventNode>();
-        s.AddTransient<SendEventNode>();
-        s.AddTransient<SetVarNode>();
-        s.AddTransient<WaitEventNode>();
-        s.AddTransient<WaitVarNode>();
-        s.AddTransient<YesNoNode>();
-        s.AddSingleton<IFlowEventService, FlowEventManager>();
+        ServiceCollection services = [];
+        services.AddTransient<CalcVarNode>();
+        services.AddTransient<CompareNode>();
+        services.AddTransient<CsvExcelNode>();
+        services.AddTransient<ExpressionNode>();
+        services.AddTransient<GetVarNode>();
+        services.AddTransient<IncVarNode>();
+        services.AddTransient<LogNode>();
+        services.AddTransient<MathNode>();
+        services.AddTransient<ResetEventNode>();
+        services.AddTransient<SendEventNode>();
+        services.AddTransient<SetVarNode>();
+        services.AddTransient<WaitEventNode>();
+        services.AddTransient<WaitVarNode>();
+        services.AddTransient<YesNoNode>();
+        services.AddSingleton<IFlowEventService, FlowEventManager>();
 
-        ((IContainerExtension)containerRegistry).Populate(s);
+        ((IContainerExtension)containerRegistry).Populate(services);
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
