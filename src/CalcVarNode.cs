@@ -91,7 +91,7 @@ public class CalcVarNode : FlowNodeBase
 
         // The operation name is passed through as text, so an unknown name is rejected by the
         // evaluator rather than by this node.
-        if (!VariableNodeHelpers.TryEvaluate(Operation, left, operand, out double result, out string evaluateError))
+        if (!VariableNodeHelpers.TryEvaluate(Operation, left, operand, out double result, out string? evaluateError))
         {
             return Task.FromResult(Failure(evaluateError));
         }
