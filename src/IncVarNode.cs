@@ -110,9 +110,8 @@ public class IncVarNode : FlowNodeBase
     /// </summary>
     private static double AsDouble(object? value)
     {
-        var converted = VariableValueConverter.ConvertValue(VarType.Double, value);
         // The cast assumes the converter always returns a double for VarType.Double; a null result
         // would throw here.
-        return (double)converted!;
+        return (double)VariableValueConverter.ConvertValue(VarType.Double, value)!;
     }
 }
