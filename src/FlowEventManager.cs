@@ -65,12 +65,7 @@ public class FlowEventManager : IFlowEventService
     public void ClearAll()
     {
         // No state change is published, unlike Reset().
-        lock (_gate)
-        {
-            foreach (var evt in _events.Values)
-                evt.Reset();
-            _eventData.Clear();
-        }
+        ResetHandlesOnly();
     }
 
     internal static void ResetHandlesOnly()
